@@ -441,12 +441,11 @@ namespace LabelDesigner
 
                     if (isHorizontal)
                     {
-                        // CÁLCULO DE ANCHO TOTAL USADO POR LOS HIJOS CON CORRECCIÓN
+                        // CÁLCULO DE ANCHO TOTAL USADO POR LOS HIJOS
                         double totalWidthPercent = 0;
                         foreach (var child in element.Children)
                         {
-                            // Corrección: restar el factor 2.0 a cada porcentaje
-                            totalWidthPercent += (child.WidthPercent - 2.0);
+                            totalWidthPercent += child.WidthPercent;
                         }
 
                         // Ancho total que ocuparán los hijos
@@ -470,8 +469,6 @@ namespace LabelDesigner
                         {
                             // Calcular tamaño original
                             int originalWidth = (int)(bounds.Width * child.WidthPercent);
-                            // The offset uses the reduced percentages, but each child keeps its
-                            // full WidthPercent, so the children can run past the right edge.
                             int originalHeight = (int)(bounds.Height * child.HeightPercent);
 
                             Rectangle childBounds = new Rectangle(
@@ -491,8 +488,7 @@ namespace LabelDesigner
                     {
                         // CÁLCULO DE ALTO TOTAL USADO POR LOS HIJOS (LÓGICA ORIGINAL)
                         double totalHeightPercent = 0;
-                        // In vertical mode, heights are summed without the reduction used for
-                        // widths.
+                        // In vertical mode, heights are summed the same way as widths.
                         foreach (var child in element.Children)
                         {
                             totalHeightPercent += child.HeightPercent;

@@ -30,8 +30,13 @@ namespace LabelDesigner
             }
 
             // Delegate to Program.Main
-            return Program.Main(args);
+            return RunProgram(args);
         }
+
+        // Separado y sin inlining: así el runtime no carga los tipos de Program (Newtonsoft.Json)
+        // al compilar Main, antes de registrar el resolver.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int RunProgram(string[] args) => Program.Main(args);
 
         private static System.Reflection.Assembly ResolveEmbeddedAssembly(object sender, ResolveEventArgs args)
         {

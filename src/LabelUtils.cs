@@ -44,7 +44,7 @@ namespace LabelDesigner
                 labelPanel.BackColor = Color.White;
                 labelPanel.Size = new Size(width, height);
                 labelPanel.Location = new Point(40, 40);
-                labelPanel.BorderStyle = BorderStyle.FixedSingle;
+                labelPanel.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
                 labelPanel.AutoScroll = false;
                 
                 Label infoLabel = new Label();

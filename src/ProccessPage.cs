@@ -79,8 +79,9 @@ namespace LabelDesigner
                 // Definir el manejador del evento PrintPage
                 printPageHandler = (sender, e) => 
                 {
-                    // Renderizar el layout usando el manejador común
-                    using (Graphics g = e.Graphics)
+                    // Renderizar el layout usando el manejador común; e.Graphics pertenece al
+                    // controlador de impresión, que lo sigue usando después, así que no se libera aquí
+                    Graphics g = e.Graphics;
                     {
                         // Configurar g para máxima calidad
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -108,7 +109,7 @@ namespace LabelDesigner
                 else
                 {
                     LabelUtils.ShowCustomLabelPreview(layout, paperSize.Width, paperSize.Height, 
-                        pd.DefaultPageSettings.PrinterResolution.X + pd.DefaultPageSettings.PrinterResolution.Y / 2, pd);
+                        (pd.DefaultPageSettings.PrinterResolution.X + pd.DefaultPageSettings.PrinterResolution.Y) / 2, pd);
                 }
 
                 totalSw.Stop();

@@ -60,7 +60,7 @@ namespace LabelDesigner
         /// Función principal del programa con códigos de salida específicos
         /// </summary>
         [STAThread]
-        private static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             // Verificar flag de fastcheck antes de cualquier proceso
             if (args.Contains("-fastcheck", StringComparer.OrdinalIgnoreCase))
