@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -30,6 +31,19 @@ namespace LabelDesigner.Tests
         {
             for (int i = 0; i < 120 && PdfCount() <= before; i++) Thread.Sleep(250);
             return PdfCount() > before;
+        }
+
+        public static Dictionary<string, string> Parse(params string[] args)
+        {
+            CLIUtils.ParseCommandLineArgs(out _, out _, out _, out _, out _, out _, out _, out _, out var data, args);
+            return data;
+        }
+
+        // Carga y reemplaza como lo hace Program.Main
+        public static LayoutElement Fill(Dictionary<string, string> data, out string json)
+        {
+            json = CLIUtils.ReplaceWithSampleData(LabelUtils.LoadJsonTemplate(data, Settings), "https://logos.example/logos/2222/2222.png", data);
+            return JsonConvert.DeserializeObject<LayoutElement>(json, Settings);
         }
 
         // Dibuja un layout como lo hace el manejador de impresión

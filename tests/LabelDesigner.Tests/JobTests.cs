@@ -13,19 +13,6 @@ namespace LabelDesigner.Tests
     // Una prueba corta por trabajo (J1-J12 de JOBS.md)
     public class JobTests
     {
-        static Dictionary<string, string> Parse(params string[] args)
-        {
-            CLIUtils.ParseCommandLineArgs(out _, out _, out _, out _, out _, out _, out _, out _, out var data, args);
-            return data;
-        }
-
-        // Carga y reemplaza como lo hace Program.Main
-        static LayoutElement Fill(Dictionary<string, string> data, out string json)
-        {
-            json = CLIUtils.ReplaceWithSampleData(LabelUtils.LoadJsonTemplate(data, Settings), "https://logos.example/logos/2222/2222.png", data);
-            return JsonConvert.DeserializeObject<LayoutElement>(json, Settings);
-        }
-
         static IEnumerable<LayoutElement> All(LayoutElement e) => new[] { e }.Concat(e.Children.SelectMany(All));
 
         static int White(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Count(i => b.GetPixel(i % b.Width, i / b.Width).ToArgb() == Color.White.ToArgb());

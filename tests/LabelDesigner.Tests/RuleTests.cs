@@ -41,11 +41,10 @@ namespace LabelDesigner.Tests
     // Elección del template y del segundo código de barras
     public class CedibleRules
     {
-        static string Fill(params string[] pairs)
+        static string Fill(params string[] args)
         {
-            var data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var p in pairs) data[p.Split('=')[0]] = p.Split('=')[1];
-            return CLIUtils.ReplaceWithSampleData(LabelUtils.LoadJsonTemplate(data, Settings), "", data);
+            Ayuda.Fill(Parse(args), out string json);
+            return json;
         }
 
         [Fact]
