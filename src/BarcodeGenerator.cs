@@ -356,8 +356,9 @@ namespace LabelDesigner
                 }
 
                 // An unparseable width keeps the default of 1. A width of 0 or less hides the
-                // border while keeping the parsed value.
-                if (float.TryParse(widthStr, out float width))
+                // border while keeping the parsed value. The template always writes '.' as the
+                // decimal point, whatever the culture the program runs under.
+                if (float.TryParse(widthStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float width))
                 {
                     style.Width = width;
                     style.IsVisible = width > 0;
@@ -444,7 +445,7 @@ namespace LabelDesigner
                             widthStr = widthStr.Substring(0, widthStr.Length - 2);
                         }
 
-                        if (float.TryParse(widthStr, out float width))
+                        if (float.TryParse(widthStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float width))
                         {
                             switch (i)
                             {
@@ -460,11 +461,11 @@ namespace LabelDesigner
                     string commonColor = borderParts.Length > 5 ? borderParts[5] : "black";
 
                     // The width is formatted back into text and parsed again, so both steps use
-                    // the current culture consistently.
-                    borderInfo.Top = BorderStyle.Parse($"{topWidth}px {commonStyle} {commonColor}");
-                    borderInfo.Right = BorderStyle.Parse($"{rightWidth}px {commonStyle} {commonColor}");
-                    borderInfo.Bottom = BorderStyle.Parse($"{bottomWidth}px {commonStyle} {commonColor}");
-                    borderInfo.Left = BorderStyle.Parse($"{leftWidth}px {commonStyle} {commonColor}");
+                    // the invariant culture consistently.
+                    borderInfo.Top = BorderStyle.Parse(FormattableString.Invariant($"{topWidth}px {commonStyle} {commonColor}"));
+                    borderInfo.Right = BorderStyle.Parse(FormattableString.Invariant($"{rightWidth}px {commonStyle} {commonColor}"));
+                    borderInfo.Bottom = BorderStyle.Parse(FormattableString.Invariant($"{bottomWidth}px {commonStyle} {commonColor}"));
+                    borderInfo.Left = BorderStyle.Parse(FormattableString.Invariant($"{leftWidth}px {commonStyle} {commonColor}"));
                 }
             }
 
@@ -627,10 +628,8 @@ namespace LabelDesigner
             {
                 try
                 {
-                    // An evicted object is disposed as well as removed, so an instance handed out
-                    // earlier can become disposed after later cache calls.
-                    SafeOperations.DisposeGraphicsResources(cache[key]);
-                    // If disposal throws, the entry stays in the cache and the next key is tried.
+                    // An evicted object is only removed, not disposed: a caller may still hold the
+                    // instance handed out earlier, and the garbage collector releases it later.
                     cache.Remove(key);
                 }
                 catch (Exception ex)
@@ -651,7 +650,6 @@ namespace LabelDesigner
             {
                 try
                 {
-                    SafeOperations.DisposeGraphicsResources(cache[key]);
                     cache.Remove(key);
                 }
                 catch (Exception ex)

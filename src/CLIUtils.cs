@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace LabelDesigner
 {
@@ -290,7 +291,7 @@ namespace LabelDesigner
                         }
                         
                         // Asegurarnos de que el placeholder ${CED_BARCODE} se reemplace
-                        json = json.Replace("${CED_BARCODE}", userData["CED_BARCODE"]);
+                        json = json.Replace("${CED_BARCODE}", EscapeJsonValue(userData["CED_BARCODE"]));
                         // The placeholder is replaced here, before the main loop. Once it is gone
                         // from the JSON, the loop's CED_BARCODE step skips it.
                         Logger.Info("CED_BARCODE_REPLACED", $"Forzando reemplazo de ${{CED_BARCODE}} con: '{userData["CED_BARCODE"]}'");
@@ -446,8 +447,9 @@ namespace LabelDesigner
                 }
                 else if (userData != null && userData.TryGetValue(key, out string customValue))
                 {
-                    // Para todos los demás campos, usar los datos del usuario si están disponibles
-                    json = json.Replace(placeholder.Key, customValue);
+                    // Para todos los demás campos, usar los datos del usuario si están disponibles,
+                    // escapados para que comillas o barras no rompan el string JSON que los contiene
+                    json = json.Replace(placeholder.Key, EscapeJsonValue(customValue));
                 }
                 else
                 {
@@ -459,6 +461,15 @@ namespace LabelDesigner
             // When userData is null, every known placeholder gets its sample value. This includes
             // CED_BARCODE "00000000" and TIPO_ETIQUETA "NORMAL".
             return json;
+        }
+
+        /// <summary>
+        /// Escapa un valor del usuario para insertarlo dentro de un string JSON del template
+        /// </summary>
+        private static string EscapeJsonValue(string value)
+        {
+            string quoted = JsonConvert.ToString(value);
+            return quoted.Substring(1, quoted.Length - 2);
         }
         
         /// <summary>
@@ -817,7 +828,8 @@ namespace LabelDesigner
                 
                 // Modificar cada heightPercent
                 string modifiedJson = json;
-                foreach (System.Text.RegularExpressions.Match match in matches)
+                // Se recorren desde el final para que cada reemplazo en su posición no mueva las siguientes
+                foreach (System.Text.RegularExpressions.Match match in matches.Cast<System.Text.RegularExpressions.Match>().Reverse())
                 {
                     if (match.Success)
                     {
@@ -841,8 +853,8 @@ namespace LabelDesigner
                         // with a '.' decimal separator.
                         string newValue = $"\"heightPercent\": {newHeight.ToString("0.###", CultureInfo.InvariantCulture)}";
                         
-                        // Reemplazar las apariciones de este heightPercent con el nuevo valor
-                        modifiedJson = modifiedJson.Replace(originalString, newValue);
+                        // Reemplazar solo esta aparición de heightPercent con el nuevo valor
+                        modifiedJson = modifiedJson.Remove(match.Index, originalString.Length).Insert(match.Index, newValue);
                         
                         Logger.Debug("HEIGHT_ADJUST", $"Ajustando altura de {currentHeight} a {newHeight}");
                     }
@@ -861,12 +873,12 @@ namespace LabelDesigner
         /// Elimina un objeto JSON en una posición específica.
         /// </summary>
         /// <param name="json">El JSON a procesar</param>
-        /// <param name="startIndex">Índice de inicio del objeto a eliminar</param>
+        /// <param name="startIndex">Índice dentro del objeto a eliminar</param>
         /// <returns>JSON con el objeto eliminado</returns>
         private static string RemoveJsonObjectAt(string json, int startIndex)
         {
-            // Encontrar el inicio del objeto (el siguiente '{' a partir del índice)
-            int objectStart = json.IndexOf('{', startIndex);
+            // Encontrar el inicio del objeto (el '{' más cercano antes del índice)
+            int objectStart = json.LastIndexOf('{', startIndex);
             if (objectStart < 0) objectStart = startIndex; // Fallback
             
             // Encontrar el final del objeto

@@ -408,9 +408,9 @@ namespace LabelDesigner
                         // points is drawn at 8 anyway.
                         while (currentSize > MIN_FONT_SIZE)
                         {
-                            // Each try builds the font as Bold, whatever FontStyle says; these
-                            // fonts are not taken from the cache.
-                            font = new Font(fontFamily, currentSize, FontStyle.Bold);
+                            // Each try takes the font with the element's style from the cache, so no
+                            // font is left undisposed per render.
+                            font = CacheGrid.GetCachedFont(fontFamily, currentSize, fontStyleName);
                             textSize = g.MeasureString(element.Content, font, innerRectangle.Width, format);
                             if (textSize.Height <= innerRectangle.Height && textSize.Width <= innerRectangle.Width)
                                 break;

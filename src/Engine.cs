@@ -37,9 +37,9 @@ namespace LabelDesigner
                         return null;
                     }
 
-                    // GDI+ requires the stream to stay open for the image's lifetime, so disposing
-                    // this MemoryStream can break later use of the returned image.
-                    using (var stream = new System.IO.MemoryStream(imageData))
+                    // GDI+ requires the stream to stay open for the image's lifetime, so this
+                    // MemoryStream is not disposed here; it is collected along with the image.
+                    var stream = new System.IO.MemoryStream(imageData);
                     {
                         try
                         {

@@ -245,19 +245,19 @@ namespace LabelDesigner
                 
                 previewForm.Controls.Add(labelPanel);
                 
-                // The panel is centred above the control strip; once zoomed wider than the client
-                // area the coordinates go negative and AutoScroll does not reach the clipped part.
+                // The panel is centred above the control strip.
                 labelPanel.Location = new Point(
                     (previewForm.ClientSize.Width - labelPanel.Width) / 2,
                     (previewForm.ClientSize.Height - controlPanel.Height - labelPanel.Height) / 2
                 );
                 
                 // Zoom changes resize the panel without re-centring it; it is only re-centred when
-                // the form itself is resized.
+                // the form itself is resized, never above or left of the client area, so AutoScroll
+                // can still reach all of a panel larger than the window.
                 previewForm.Resize += (sender, e) => {
                     labelPanel.Location = new Point(
-                        (previewForm.ClientSize.Width - labelPanel.Width) / 2,
-                        (previewForm.ClientSize.Height - controlPanel.Height - labelPanel.Height) / 2
+                        Math.Max(0, (previewForm.ClientSize.Width - labelPanel.Width) / 2),
+                        Math.Max(0, (previewForm.ClientSize.Height - controlPanel.Height - labelPanel.Height) / 2)
                     );
                 };
                 
@@ -455,8 +455,8 @@ namespace LabelDesigner
             {
                 Logger.Warning("TEMPLATE_DOWNLOAD_ERROR", $"⚠ Error descargando template desde storage: {downloadEx.Message}");
                 
-                // FASE 3: FALLBACK AL DUAL SI EL SINGLE FALLA
-                if (selectedTemplateName.Contains("SingleBarcode"))
+                // FASE 3: FALLBACK AL DUAL SI EL SINGLE FALLA Y NO HAY UNO LOCAL EN CACHÉ
+                if (selectedTemplateName.Contains("SingleBarcode") && !File.Exists(localTempPath))
                 {
                     Logger.Warning("FALLBACK_SINGLE_BARCODE", "Implementando fallback: Template SingleBarcode no disponible");
                     Logger.Info("FALLBACK_DUAL_ATTEMPT", $"→ Intentando descargar template dual como fallback...");
@@ -473,8 +473,8 @@ namespace LabelDesigner
                             var response = httpClient.GetAsync(fallbackUrl).Result;
                             response.EnsureSuccessStatusCode();
                             var content = response.Content.ReadAsByteArrayAsync().Result;
-                            // The dual content is written under the single template's file name,
-                            // so a later run can find dual content in that cached file.
+                            // The dual content is written under the single template's file name only
+                            // when no single template was cached, so a later run can find it there.
                             File.WriteAllBytes(localTempPath, content);
                             Logger.Success("FALLBACK_DOWNLOAD_SUCCESS", $"✓ Template de fallback descargado exitosamente");
                             Logger.Warning("FALLBACK_NOTE", $"⚠ NOTA: Se usará el template dual, pero CED_BARCODE será procesado como vacío");

@@ -142,19 +142,22 @@ namespace LabelDesigner
             float printerXResolution = graphics.DpiX;
             float printerYResolution = graphics.DpiY;
 
+            // Área imprimible de la página en puntos (viene en centésimas de pulgada; 1/100" = 0.72 puntos)
+            RectangleF printableArea = printDoc.DefaultPageSettings.PrintableArea;
+
             // Calcular factor de escala TOTAL que cuadra la etiqueta al tamaño real de impresión
-            float widthScale = printerXResolution / totalContentWidthPoints;
-            // Divides dots per inch by label points; for example 300 DPI over 283.5 points gives
-            // about 1.058.
-            float heightScale = printerYResolution / totalContentHeightPoints;
+            float widthScale = printableArea.Width * 0.72f / totalContentWidthPoints;
+            // Divides printable points by label points; for example a printable width of 576
+            // points (8 inches) over a 10 cm label of 283.5 points gives about 2.03.
+            float heightScale = printableArea.Height * 0.72f / totalContentHeightPoints;
 
             // Taking the smaller factor keeps the aspect ratio and makes both axes fit.
             float scale = Math.Min(widthScale, heightScale);
 
             // Añadir factor de seguridad
             float safetyFactor = 0.95f;
-            // Only the combined scale gets the 0.95 reduction; for example 1.058 becomes about
-            // 1.005, while widthScale and heightScale are returned unreduced.
+            // Only the combined scale gets the 0.95 reduction; for example 2.03 becomes about
+            // 1.93, while widthScale and heightScale are returned unreduced.
             scale *= safetyFactor;
 
 
@@ -172,7 +175,7 @@ namespace LabelDesigner
                 "- Scaling Strategy: Adaptive Minimum with Safety Margin");
 
 
-            // The printDoc parameter is not read; the resolution comes from graphics.
+            // The page comes from printDoc; graphics gives only the resolution shown above.
             return (widthScale, heightScale, scale);
         }
     }

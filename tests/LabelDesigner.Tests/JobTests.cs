@@ -86,8 +86,9 @@ namespace LabelDesigner.Tests
         [Fact]
         public void J4_FillData_UserValuesSamplesAndReservedKeys()
         {
-            var data = Parse("cliente=ACME=SA", "LOGO=http://localhost:1/logo.png", "template=2", "mt=-3", "print=false");
-            Fill(data, out string json);
+            var data = Parse("cliente=ACME=SA", "LOGO=http://localhost:1/logo.png", "template=2", "mt=-3", "print=false", @"OBSERVACIONES=Dejar en ""porteria"" C:\caja");
+            var layout = Fill(data, out string json);
+            Assert.Contains(All(layout), e => e.Content == @"Dejar en ""porteria"" C:\caja");
             Assert.Contains("CLIENTE: ACME=SA", json);
             Assert.Contains("\"content\": \"http://localhost:1/logo.png\"", json);
             Assert.Contains("ALTO HOSPICIO", json);
@@ -152,6 +153,9 @@ namespace LabelDesigner.Tests
             Assert.False(Any(bmp, new Rectangle(0, 0, 120, 150), Blue));
             Assert.True(Any(bmp, new Rectangle(0, 223, 10, 5), Red) && Any(bmp, new Rectangle(390, 223, 10, 5), Red), "borde de la celda extendida ausente");
             Assert.False(Any(bmp, new Rectangle(0, 0, 400, 220), Red));
+
+            string texto = "{'children':[{'name':'s','heightPercent':1,'children':[{'name':'t','content':'HOLA','fontSize':20,'fontStyle':'ESTILO'}]}]}";
+            Assert.True(White(Render(texto.Replace("ESTILO", "Bold"))) < White(Render(texto.Replace("ESTILO", "Regular"))), "el estilo de la fuente no se respetó");
         }
 
         [Fact]

@@ -136,6 +136,20 @@ namespace LabelDesigner.Tests
         }
 
         [Fact]
+        public void DecimalWidths_SameUnderCommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+                Assert.Equal(0.5f, BorderStyle.Parse("0.5px solid black").Width);
+                var b = BorderInfo.FromElement(new LayoutElement { Border = "0.5px 1.5px 2px 1px" });
+                Assert.Equal(new[] { 0.5f, 1.5f, 2f, 1f }, new[] { b.Top.Width, b.Right.Width, b.Bottom.Width, b.Left.Width });
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void BadColour_FallsBackToBlack()
         {
             Assert.Equal(Color.Black.ToArgb(), BorderStyle.Parse("1px solid nocolor").Color.ToArgb());
