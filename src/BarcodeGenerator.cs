@@ -26,15 +26,18 @@ namespace LabelDesigner
                     Image = new Bitmap(1, 1),
                     RealBarWidth = 0
                 };
-            }            text = text.ToUpper().Trim();
+            }
+            text = text.ToUpper().Trim();
             // One- or two-digit codes are zero-padded to three digits, e.g. "7" becomes "007", so
             // a length-1 or length-2 number always reaches the writer as three digits.
             if (text.Length <= 2 && text.All(char.IsDigit))
             {
                 text = text.PadLeft(3, '0');
-            }            if (text.StartsWith("*") && text.EndsWith("*"))
+            }
+            if (text.StartsWith("*") && text.EndsWith("*"))
             {
-                text = text.Trim('*');            }
+                text = text.Trim('*');
+            }
             Logger.Debug("BARCODE_INPUT", $"Texto original para código de barras: '{text}'");
             bool hasHyphens = text.Contains("-");
             if (hasHyphens)
@@ -112,7 +115,8 @@ namespace LabelDesigner
                         // black and white, so this threshold splits it cleanly.
                         if (pixel.R < 128)
                         {
-                            realBarWidth++;                        }
+                            realBarWidth++;
+                        }
                     }
                 }
                 // The render is almost always larger than requested because the widths set in
@@ -202,7 +206,8 @@ namespace LabelDesigner
             // Reached by short codes and by long codes that are not all digits, as long as they
             // contain no hyphen and have at most 40 characters.
             Logger.Info("BARCODE_DEFAULT_CODE39", "Usando CODE_39 por defecto");
-            return ZXing.BarcodeFormat.CODE_39;        }
+            return ZXing.BarcodeFormat.CODE_39;
+        }
 
         /// <summary>
         /// Sets the encoder, margin and oversized render dimensions. skipStandardScaling is set to
@@ -211,7 +216,7 @@ namespace LabelDesigner
         private static void ConfigureBarcodeOptions(ZXing.BarcodeWriter barcodeWriter, string text, ZXing.BarcodeFormat format, int width, int height, out bool skipStandardScaling)
         {
             skipStandardScaling = false;
-              bool hasHyphens = text.Contains("-");
+            bool hasHyphens = text.Contains("-");
 
             if (hasHyphens && format == ZXing.BarcodeFormat.CODE_128)
             {
@@ -226,7 +231,8 @@ namespace LabelDesigner
                 {
                     Logger.Debug("BARCODE_CHARSET_FAIL", $"Nota: No se pudo configurar CHARACTER_SET: {ex.Message}");
                 }
-            }            switch (format)
+            }
+            switch (format)
             {
                 case ZXing.BarcodeFormat.CODE_128:
                     // Default CODE_128 margin. The complex-hyphen branches below narrow it
@@ -480,7 +486,9 @@ namespace LabelDesigner
 
             return borderInfo;
         }
-    }    public class CacheGrid
+    }
+
+    public class CacheGrid
     {
         private static Dictionary<string, Font> fontCache = new Dictionary<string, Font>();
         private static Dictionary<Color, Brush> brushCache = new Dictionary<Color, Brush>();
@@ -557,7 +565,9 @@ namespace LabelDesigner
                 formatCache[key] = format;
             }
             return formatCache[key];
-        }        public static System.Drawing.Pen GetCachedPen(BorderStyle borderStyle)
+        }
+
+        public static System.Drawing.Pen GetCachedPen(BorderStyle borderStyle)
         {
             // A null or invisible border yields no pen, so callers must check for null before
             // drawing.
@@ -578,7 +588,9 @@ namespace LabelDesigner
                 penCache[key] = pen;
             }
             return penCache[key];
-        }        private static void CheckAndCleanFontCache()
+        }
+
+        private static void CheckAndCleanFontCache()
         {
             // Eviction starts when a cache reaches its limit and trims it to half: 100 to 50
             // fonts, 50 to 25 brushes or pens, and 80 to 40 formats.
@@ -657,7 +669,9 @@ namespace LabelDesigner
                     Logger.Debug("CACHE_CLEANUP_ERROR", $"Error limpiando entrada de cache: {ex.Message}");
                 }
             }
-        }        public static void ClearAllCaches()
+        }
+
+        public static void ClearAllCaches()
         {
             try
             {
@@ -694,5 +708,6 @@ namespace LabelDesigner
             {
                 Logger.Error("CACHE_CLEAR_ERROR", "Error limpiando caches: " + ex.Message);
             }
-        }}
+        }
+    }
 }

@@ -510,14 +510,14 @@ namespace LabelDesigner
                         }
 
                         // PROCESAMIENTO ORIGINAL DE HIJOS VERTICALES
-                    int currentY = startY;
-                    foreach (var child in element.Children)
-                    {
-                        // Calcular tamaño original
-                        int originalWidth = (int)(bounds.Width * child.WidthPercent);
-                        int originalHeight = (int)(bounds.Height * child.HeightPercent);
+                        int currentY = startY;
+                        foreach (var child in element.Children)
+                        {
+                            // Calcular tamaño original
+                            int originalWidth = (int)(bounds.Width * child.WidthPercent);
+                            int originalHeight = (int)(bounds.Height * child.HeightPercent);
 
-                        Rectangle childBounds = new Rectangle(
+                            Rectangle childBounds = new Rectangle(
                                 bounds.X,
                                 currentY,
                                 originalWidth,
@@ -527,7 +527,7 @@ namespace LabelDesigner
                             // Avanzar a la siguiente posición
                             currentY += originalHeight;
 
-                        DrawElement(g, child, childBounds, depth + 1);
+                            DrawElement(g, child, childBounds, depth + 1);
                         }
                     }
                 }

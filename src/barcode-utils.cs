@@ -30,5 +30,5 @@ namespace LabelDesigner
             // Rectangle.Empty is the "no bounds yet" state.
             ContentBounds = Rectangle.Empty;
         }
-}
+    }
 }
