@@ -56,13 +56,13 @@ namespace LabelDesigner
                     {
                         segments[i] = segments[i].Trim();
                     }
-                    int numericSegments = segments.Length;
+                    int segmentCount = segments.Length;
                     // Five or more segments, or more than 30 characters, counts as very complex;
                     // e.g. "1-2-3-4-5" qualifies by segment count alone.
-                    bool isVeryComplex = numericSegments >= 5 || (text.Length > 30);
+                    bool isVeryComplex = segmentCount >= 5 || (text.Length > 30);
                     if (isVeryComplex)
                     {
-                        Logger.Warning("BARCODE_EXTREME_CASE", $"Caso extremo detectado: {hyphenCount} guiones, {numericSegments} segmentos");
+                        Logger.Warning("BARCODE_EXTREME_CASE", $"Caso extremo detectado: {hyphenCount} guiones, {segmentCount} segmentos");
                         text = text.Replace(" - ", "-")
                                   .Replace(" -", "-")
                                   .Replace("- ", "-");

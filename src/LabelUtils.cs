@@ -340,31 +340,31 @@ namespace LabelDesigner
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
             
             // Use a template folder in the parent directory when it is LabelDesigner
-            string labelDesignerDir = currentDir;
+            string templateDir = currentDir;
             var parentDir = Directory.GetParent(currentDir)?.FullName;
             // When the base directory sits inside a folder named LabelDesigner, the template
             // folder goes next to it; otherwise it goes under the base directory.
             if (parentDir != null && new DirectoryInfo(parentDir).Name.Equals("LabelDesigner", StringComparison.OrdinalIgnoreCase))
             {
-                labelDesignerDir = Path.Combine(parentDir, "template");
-                Logger.Info("TEMPLATE_DIR_PARENT", $"Usando directorio padre LabelDesigner: {labelDesignerDir}");
+                templateDir = Path.Combine(parentDir, "template");
+                Logger.Info("TEMPLATE_DIR_PARENT", $"Usando directorio padre LabelDesigner: {templateDir}");
             }
             else
             {
                 // Otherwise use a template folder in the current directory
-                labelDesignerDir = Path.Combine(currentDir, "template");
-                Logger.Info("TEMPLATE_DIR_CURRENT", $"Usando directorio actual: {labelDesignerDir}");
+                templateDir = Path.Combine(currentDir, "template");
+                Logger.Info("TEMPLATE_DIR_CURRENT", $"Usando directorio actual: {templateDir}");
             }
             
-            if (!Directory.Exists(labelDesignerDir))
+            if (!Directory.Exists(templateDir))
             {
                 // The folder must exist before any File.Copy or File.WriteAllBytes into
                 // localTempPath below.
-                Directory.CreateDirectory(labelDesignerDir);
-                Logger.Success("TEMPLATE_DIR_CREATED", $"✓ Creado directorio de templates: {labelDesignerDir}");
+                Directory.CreateDirectory(templateDir);
+                Logger.Success("TEMPLATE_DIR_CREATED", $"✓ Creado directorio de templates: {templateDir}");
             }
             
-            string localTempPath = Path.Combine(labelDesignerDir, selectedTemplateName);
+            string localTempPath = Path.Combine(templateDir, selectedTemplateName);
             
             // Local template search paths
             string[] possiblePaths = new string[]

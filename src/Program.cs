@@ -75,9 +75,8 @@ namespace LabelDesigner
             // (99).
             try
             {
-                // Variable para opción -info
-               
-                bool showFullInfo;
+                // Variable para la opción print=true
+                bool printDirectly;
                 // Procesa los argumentos desde la línea de comandos
 
                 // Variable para datos de replace
@@ -91,7 +90,7 @@ namespace LabelDesigner
                     out MarginLeft,
                     out MarginRight,
                     out AutoDetectMargins,
-                    out showFullInfo,
+                    out printDirectly,
                     out replaceData,
                     args))
                 {
@@ -142,7 +141,7 @@ namespace LabelDesigner
                     if (!ProccessPage.ProcessPage(
                         jsonContent,
                         ShowDebugVisuals,
-                        showFullInfo,
+                        printDirectly,
                         replaceData,
                         MarginTop,
                         MarginBottom,
