@@ -103,20 +103,15 @@ namespace LabelDesigner
                 Logger.Info("BARCODE_GENERATING", $"Generando código de barras con formato {format}, texto: '{text}'");
                 var bitmap = barcodeWriter.Write(text);
                 Logger.Success("BARCODE_SUCCESS", $"Código de barras generado exitosamente");
-                // Pixels are read from a copy so that the bitmap returned by ZXing is not touched
-                // by GetPixel.
-                using (var tempBmp = new Bitmap(bitmap))
+                int middleY = bitmap.Height / 2;
+                for (int x = 0; x < bitmap.Width; x++)
                 {
-                    int middleY = bitmap.Height / 2;
-                    for (int x = 0; x < bitmap.Width; x++)
+                    var pixel = bitmap.GetPixel(x, middleY);
+                    // A red channel under 128 counts as a bar pixel; PureBarcode output is
+                    // black and white, so this threshold splits it cleanly.
+                    if (pixel.R < 128)
                     {
-                        var pixel = tempBmp.GetPixel(x, middleY);
-                        // A red channel under 128 counts as a bar pixel; PureBarcode output is
-                        // black and white, so this threshold splits it cleanly.
-                        if (pixel.R < 128)
-                        {
-                            realBarWidth++;
-                        }
+                        realBarWidth++;
                     }
                 }
                 // The render is almost always larger than requested because the widths set in

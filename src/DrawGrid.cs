@@ -68,12 +68,7 @@ namespace LabelDesigner
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
                 // Área total del elemento (incluyendo borde)
-                Rectangle outerRectangle = new Rectangle(
-                    bounds.X,
-                    bounds.Y,
-                    bounds.Width,
-                    bounds.Height
-                );
+                Rectangle outerRectangle = bounds;
 
                 // Dibujar borde del elemento
                 BorderInfo borderInfo = BorderInfo.FromElement(element);
@@ -199,7 +194,7 @@ namespace LabelDesigner
                                     // Para imágenes HTTP, también necesitamos tracking
                                     if (!string.IsNullOrEmpty(element.Content.Trim()))
                                     {
-                                        var imageBounds = Rectangle.Round(new RectangleF(x, y, width, height));
+                                        var imageBounds = new Rectangle(x, y, width, height);
                                         TrackContentBounds(imageBounds);
 
                                         // Si es un código de barras, extender tracking para texto y padding
@@ -340,11 +335,7 @@ namespace LabelDesigner
                                     // 296-wide result starts 2 pixels in.
                                     int adjustedY = innerRectangle.Y + (innerRectangle.Height - adjustedHeight) / 2;
 
-                                    // Crear copia de la imagen original con dimensiones ajustadas
-                                    using (Bitmap adjustedBarcode = new Bitmap(barcodeImage))
-                                    {
-                                        g.DrawImage(adjustedBarcode, new Rectangle(adjustedX, adjustedY, adjustedWidth, adjustedHeight));
-                                    }
+                                    g.DrawImage(barcodeImage, new Rectangle(adjustedX, adjustedY, adjustedWidth, adjustedHeight));
 
                                     // Tracking de límites para códigos de barras (caso extremo ajustado)
                                     TrackContentBounds(new Rectangle(adjustedX, adjustedY, adjustedWidth, adjustedHeight));

@@ -288,7 +288,7 @@ namespace LabelDesigner
             {
                 // The ?? maps a null dictionary value to an empty string, so the null check on the
                 // next line is always true.
-                cedibleValue = userData["CEDIBLE"]?.ToString() ?? "";
+                cedibleValue = userData["CEDIBLE"] ?? "";
                 // Accepted truthy values are true, 1, sí, si and yes, compared after ToLower; any
                 // other value, "TRUE " with a trailing space included, selects the single-barcode
                 // template.
@@ -340,7 +340,7 @@ namespace LabelDesigner
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
             
             // Use a template folder in the parent directory when it is LabelDesigner
-            string templateDir = currentDir;
+            string templateDir;
             var parentDir = Directory.GetParent(currentDir)?.FullName;
             // When the base directory sits inside a folder named LabelDesigner, the template
             // folder goes next to it; otherwise it goes under the base directory.
@@ -626,7 +626,6 @@ namespace LabelDesigner
             
             g.DrawRectangle(Pens.LightGray, bounds);
             
-            int totalHeight = 0;
             if (layout.Children != null && layout.Children.Count > 0)
             {
                 int yPos = bounds.Y;
@@ -647,8 +646,6 @@ namespace LabelDesigner
                     DrawGrid.DrawElement(g, child, sectionBounds, 1);
                     
                     yPos += sectionHeight;
-                    // totalHeight is computed but never returned or used.
-                    totalHeight += sectionHeight;
                 }
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Printing;
 using Newtonsoft.Json;
@@ -30,17 +29,8 @@ namespace LabelDesigner
         {
             try
             {
-                // Comenzar a medir tiempo de procesamiento
-                Stopwatch totalSw = new Stopwatch();
-                totalSw.Start();
-                
-                Stopwatch deserializeSw = new Stopwatch();
-                deserializeSw.Restart();
-                
                 // Deserializar el JSON recibido usando la configuración predefinida
                 var layout = JsonConvert.DeserializeObject<LayoutElement>(text, jsonSettings);
-                
-                deserializeSw.Stop();
 
                 // Crear un nuevo objeto de impresión
                 PrintDocument pd = new PrintDocument();
@@ -53,14 +43,7 @@ namespace LabelDesigner
                     Printer.DetectPrinterMargins(pd, out MarginLeft, out MarginRight, out MarginTop, out MarginBottom);
                 }
                 
-                // Variables para guardar el tamaño real del layout
-                PrintPageEventHandler printPageHandler = null;
-                Rectangle layoutBounds = Rectangle.Empty;
-                
                 // Preparar la configuración del documento
-                var printConfigSw = new Stopwatch();
-                printConfigSw.Restart();
-                
                 // The paper size comes from the default printer's settings. The same width and
                 // height are passed to the preview below.
                 PaperSize paperSize = pd.DefaultPageSettings.PaperSize;
@@ -72,36 +55,28 @@ namespace LabelDesigner
                 
                 pd.DefaultPageSettings.Landscape = false;
                 
-                printConfigSw.Stop();
-                
-                var renderSw = new Stopwatch();
-                
                 // Definir el manejador del evento PrintPage
-                printPageHandler = (sender, e) => 
+                PrintPageEventHandler printPageHandler = (sender, e) => 
                 {
                     // Renderizar el layout usando el manejador común; e.Graphics pertenece al
                     // controlador de impresión, que lo sigue usando después, así que no se libera aquí
                     Graphics g = e.Graphics;
-                    {
-                        // Configurar g para máxima calidad
-                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                        g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                        g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
-                        // Renderizar con calidad alta directamente
-                        LabelUtils.RenderLayoutToGraphics(g, layout, e.PageBounds.Width, e.PageBounds.Height);
-                    }
+                    // Configurar g para máxima calidad
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                    g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                    g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                    g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+
+                    // Renderizar con calidad alta directamente
+                    LabelUtils.RenderLayoutToGraphics(g, layout, e.PageBounds.Width, e.PageBounds.Height);
                 };
                 
                 // Asociar el manejador de eventos
                 pd.PrintPage += printPageHandler;
                 
                 // Enviar la impresión o mostrar vista previa
-                Stopwatch displaySw = new Stopwatch();
-                displaySw.Restart();
-                
                 if (PrintDirectly)
                 {
                     pd.Print();
@@ -111,8 +86,6 @@ namespace LabelDesigner
                     LabelUtils.ShowCustomLabelPreview(layout, paperSize.Width, paperSize.Height, 
                         (pd.DefaultPageSettings.PrinterResolution.X + pd.DefaultPageSettings.PrinterResolution.Y) / 2, pd);
                 }
-
-                totalSw.Stop();
 
                 return true;
             }

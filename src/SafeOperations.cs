@@ -40,21 +40,19 @@ namespace LabelDesigner
                     // GDI+ requires the stream to stay open for the image's lifetime, so this
                     // MemoryStream is not disposed here; it is collected along with the image.
                     var stream = new System.IO.MemoryStream(imageData);
+                    try
                     {
-                        try
-                        {
-                            var image = Image.FromStream(stream);
-                            Logger.Debug("IMAGE_DOWNLOAD_SUCCESS",
-                                $"Imagen descargada exitosamente: {imageData.Length} bytes");
-                            return image;
-                        }
-                        catch (ArgumentException argEx)
-                        {
-                            // Image.FromStream throws ArgumentException when the bytes are not a
-                            // recognised image format.
-                            Logger.Warning("IMAGE_DOWNLOAD_INVALID_FORMAT", $"Los datos descargados no son una imagen válida: {argEx.Message}");
-                            return null;
-                        }
+                        var image = Image.FromStream(stream);
+                        Logger.Debug("IMAGE_DOWNLOAD_SUCCESS",
+                            $"Imagen descargada exitosamente: {imageData.Length} bytes");
+                        return image;
+                    }
+                    catch (ArgumentException argEx)
+                    {
+                        // Image.FromStream throws ArgumentException when the bytes are not a
+                        // recognised image format.
+                        Logger.Warning("IMAGE_DOWNLOAD_INVALID_FORMAT", $"Los datos descargados no son una imagen válida: {argEx.Message}");
+                        return null;
                     }
                 }
             }
