@@ -59,7 +59,7 @@ namespace LabelDesigner
                     int segmentCount = segments.Length;
                     // Five or more segments, or more than 30 characters, counts as very complex;
                     // e.g. "1-2-3-4-5" qualifies by segment count alone.
-                    bool isVeryComplex = segmentCount >= 5 || (text.Length > 30);
+                    bool isVeryComplex = segmentCount >= Constants.Barcode.MIN_EXTREME_SEGMENTS || (text.Length > Constants.Barcode.MAX_COMPLEX_BARCODE_LENGTH);
                     if (isVeryComplex)
                     {
                         Logger.Warning("BARCODE_EXTREME_CASE", $"Caso extremo detectado: {hyphenCount} guiones, {segmentCount} segmentos");
@@ -172,13 +172,13 @@ namespace LabelDesigner
                 Logger.Info("BARCODE_CODE128_HYPHENS", "Usando CODE_128 para preservar guiones correctamente");
                 return ZXing.BarcodeFormat.CODE_128;
             }
-            if (text.Length > 40)
+            if (text.Length > Constants.Barcode.MAX_LONG_BARCODE_LENGTH)
             {
                 Logger.Info("BARCODE_LONG_CODE", $"Código muy largo ({text.Length} caracteres): usando CODE_128");
                 return ZXing.BarcodeFormat.CODE_128;
             }
 
-            if (text.Length > 8)
+            if (text.Length > Constants.Barcode.MIN_NUMERIC_LENGTH_FOR_ITF)
             {
                 bool isAllNumeric = text.All(c => char.IsDigit(c));
                 if (isAllNumeric)
@@ -232,7 +232,7 @@ namespace LabelDesigner
                 case ZXing.BarcodeFormat.CODE_128:
                     // Default CODE_128 margin. The complex-hyphen branches below narrow it
                     // further, to 1 or 2.
-                    barcodeWriter.Options.Margin = 4;
+                    barcodeWriter.Options.Margin = Constants.Barcode.CODE128_MARGIN;
                     
                     if (hasHyphens)
                     {
@@ -242,10 +242,10 @@ namespace LabelDesigner
                         var segments = text.Split('-');
                         int segmentCount = segments.Length;
 
-                        bool isVeryComplex = segmentCount >= 5 || hyphenCount >= 4 || text.Length > 30;
+                        bool isVeryComplex = segmentCount >= Constants.Barcode.MIN_EXTREME_SEGMENTS || hyphenCount >= Constants.Barcode.MIN_HYPHEN_COUNT_FOR_EXTREME || text.Length > Constants.Barcode.MAX_COMPLEX_BARCODE_LENGTH;
                         // Three or more segments, or two hyphens in text longer than 20
                         // characters, counts as moderately complex.
-                        bool isModeratelyComplex = segmentCount >= 3 || (hyphenCount >= 2 && text.Length > 20);
+                        bool isModeratelyComplex = segmentCount >= Constants.Barcode.MIN_COMPLEX_SEGMENTS || (hyphenCount >= Constants.Barcode.MIN_HYPHEN_COUNT_FOR_COMPLEX && text.Length > Constants.Barcode.MIN_COMPLEX_LENGTH);
 
                         if (isVeryComplex || isModeratelyComplex)
                         {
@@ -268,11 +268,11 @@ namespace LabelDesigner
                                 
                                 // 2.3 plus 0.1 per segment, capped at 2.8; e.g. 5 segments give
                                 // 2.8, so a requested 200 pixels renders at 560.
-                                float multiplier = Math.Min(2.3f + (segmentCount * 0.1f), 2.8f);
+                                float multiplier = Math.Min(Constants.Barcode.EXTREME_CASE_BASE_MULTIPLIER + (segmentCount * Constants.Barcode.EXTREME_CASE_SEGMENT_MULTIPLIER), Constants.Barcode.EXTREME_CASE_WIDTH_MULTIPLIER);
                                 
                                 barcodeWriter.Options.Width = (int)(width * multiplier);
-                                barcodeWriter.Options.Height = (int)(height * 0.92f);
-                                barcodeWriter.Options.Margin = 1;
+                                barcodeWriter.Options.Height = (int)(height * Constants.Barcode.EXTREME_CASE_HEIGHT_MULTIPLIER);
+                                barcodeWriter.Options.Margin = Constants.Barcode.EXTREME_CASE_MARGIN;
                                 
                                 Logger.Debug("BARCODE_WIDTH_MULTIPLIER", $"Multiplicador de ancho seguro: {multiplier}");
                                 Logger.Info("BARCODE_EXTREME_CONFIG", "Aplicando configuración EXTREMA para código muy complejo");
@@ -282,10 +282,10 @@ namespace LabelDesigner
                                 // 1.8 plus 0.1 per segment, capped at 2.4. This branch sees at
                                 // most 4 segments, so the most it yields is 2.2; e.g. 3 segments
                                 // give 2.1.
-                                float multiplier = Math.Min(1.8f + (segmentCount * 0.1f), 2.4f);
+                                float multiplier = Math.Min(Constants.Barcode.COMPLEX_CASE_BASE_MULTIPLIER + (segmentCount * 0.1f), Constants.Barcode.COMPLEX_CASE_WIDTH_MULTIPLIER);
                                 barcodeWriter.Options.Width = (int)(width * multiplier);
-                                barcodeWriter.Options.Height = (int)(height * 0.95f);
-                                barcodeWriter.Options.Margin = 2;
+                                barcodeWriter.Options.Height = (int)(height * Constants.Barcode.COMPLEX_CASE_HEIGHT_MULTIPLIER);
+                                barcodeWriter.Options.Margin = Constants.Barcode.COMPLEX_CASE_MARGIN;
                                 Logger.Info("BARCODE_COMPLEX_OPTIMIZATION", $"Aplicando optimización para código complejo con {segmentCount} segmentos");
                             }
 
@@ -294,7 +294,7 @@ namespace LabelDesigner
                     }
                     break;                
                 case ZXing.BarcodeFormat.CODE_39:
-                    barcodeWriter.Options.Margin = 6;
+                    barcodeWriter.Options.Margin = Constants.Barcode.CODE39_MARGIN;
                     break;
                     
                 case ZXing.BarcodeFormat.ITF:
@@ -306,19 +306,19 @@ namespace LabelDesigner
             // 20 uses 1.8x at 95% height with a margin of 4.
             if (!skipStandardScaling)
             {
-                if (text.Length < 9)
+                if (text.Length < Constants.Rendering.SHORT_BARCODE_LENGTH_THRESHOLD)
                 {
-                    barcodeWriter.Options.Width = (int)(width * 1.5f);
+                    barcodeWriter.Options.Width = (int)(width * Constants.Barcode.SHORT_BARCODE_WIDTH_MULTIPLIER);
                 }
-                else if (text.Length > 19)
+                else if (text.Length > Constants.Rendering.LONG_BARCODE_LENGTH_THRESHOLD)
                 {
-                    barcodeWriter.Options.Width = (int)(width * 1.8f);
-                    barcodeWriter.Options.Height = (int)(height * 0.95f);
-                    barcodeWriter.Options.Margin = 4;
+                    barcodeWriter.Options.Width = (int)(width * Constants.Barcode.LONG_BARCODE_WIDTH_MULTIPLIER);
+                    barcodeWriter.Options.Height = (int)(height * Constants.Barcode.LONG_BARCODE_HEIGHT_MULTIPLIER);
+                    barcodeWriter.Options.Margin = Constants.Barcode.LONG_BARCODE_MARGIN;
                 }
                 else
                 {
-                    barcodeWriter.Options.Width = (int)(width * 1.7f);
+                    barcodeWriter.Options.Width = (int)(width * Constants.Barcode.STANDARD_BARCODE_WIDTH_MULTIPLIER);
                 }
             }
             else
@@ -589,7 +589,7 @@ namespace LabelDesigner
         {
             // Eviction starts when a cache reaches its limit and trims it to half: 100 to 50
             // fonts, 50 to 25 brushes or pens, and 80 to 40 formats.
-            if (fontCache.Count >= 100)
+            if (fontCache.Count >= Constants.Cache.MAX_FONT_CACHE_SIZE)
             {
                 Logger.Debug("CACHE_FONT_CLEANUP", $"Limpiando cache de fuentes: {fontCache.Count} elementos");
                 CleanOldestCacheEntries(fontCache, 50);
@@ -598,7 +598,7 @@ namespace LabelDesigner
 
         private static void CheckAndCleanBrushCache()
         {
-            if (brushCache.Count >= 50)
+            if (brushCache.Count >= Constants.Cache.MAX_BRUSH_CACHE_SIZE)
             {
                 Logger.Debug("CACHE_BRUSH_CLEANUP", $"Limpiando cache de pinceles: {brushCache.Count} elementos");
                 CleanOldestBrushCacheEntries(brushCache, 25);
@@ -607,7 +607,7 @@ namespace LabelDesigner
 
         private static void CheckAndCleanFormatCache()
         {
-            if (formatCache.Count >= 80)
+            if (formatCache.Count >= Constants.Cache.MAX_FORMAT_CACHE_SIZE)
             {
                 Logger.Debug("CACHE_FORMAT_CLEANUP", $"Limpiando cache de formatos: {formatCache.Count} elementos");
                 CleanOldestCacheEntries(formatCache, 40);
@@ -616,7 +616,7 @@ namespace LabelDesigner
 
         private static void CheckAndCleanPenCache()
         {
-            if (penCache.Count >= 50)
+            if (penCache.Count >= Constants.Cache.MAX_PEN_CACHE_SIZE)
             {
                 Logger.Debug("CACHE_PEN_CLEANUP", $"Limpiando cache de plumas: {penCache.Count} elementos");
                 CleanOldestCacheEntries(penCache, 25);

@@ -49,7 +49,7 @@ namespace LabelDesigner
             // These defaults apply whenever an argument is missing or invalid. With no arguments
             // at all, the result is template 4, margins detected automatically, and a preview
             // shown.
-            TemplateNumber = 4; // Cambiado a 4 por defecto
+            TemplateNumber = Constants.Templates.DEFAULT_TEMPLATE_NUMBER;
             MarginTop = 0;
             MarginBottom = 0;
             MarginLeft = 0;
@@ -92,7 +92,7 @@ namespace LabelDesigner
                         // Only templates 1 to 4 are accepted. Anything else, including an empty
                         // value after "template=", keeps the current template number, which is 4
                         // unless an earlier argument set it.
-                        if (int.TryParse(value, out int templateValue) && templateValue >= 1 && templateValue <= 4)
+                        if (int.TryParse(value, out int templateValue) && templateValue >= Constants.Templates.MIN_TEMPLATE_NUMBER && templateValue <= Constants.Templates.MAX_TEMPLATE_NUMBER)
                         {
                             TemplateNumber = templateValue;
                             Logger.Info("TEMPLATE_SET", $"Usando template #{templateValue}");

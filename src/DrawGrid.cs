@@ -202,8 +202,7 @@ namespace LabelDesigner
                                         {
                                             // The 15 extra pixels below the image reserve tracked
                                             // room for a barcode caption.
-                                            const int barcodePadding = 15;
-                                            TrackContentBounds(new Rectangle(imageBounds.X, imageBounds.Y, imageBounds.Width, imageBounds.Height + barcodePadding));
+                                            TrackContentBounds(new Rectangle(imageBounds.X, imageBounds.Y, imageBounds.Width, imageBounds.Height + Constants.Rendering.BARCODE_PADDING));
                                         }
                                     }
 
@@ -246,7 +245,7 @@ namespace LabelDesigner
                             bool hasMultipleHyphens = hasHyphens && element.Content.Split('-').Length > 2;
 
                             // Caso extremo para códigos con muchos guiones o textos muy largos
-                            bool isExtremeCase = hasHyphens && (element.Content.Split('-').Length >= 5 || element.Content.Length > 30);
+                            bool isExtremeCase = hasHyphens && (element.Content.Split('-').Length >= Constants.Barcode.MIN_EXTREME_SEGMENTS || element.Content.Length > Constants.Barcode.MAX_COMPLEX_BARCODE_LENGTH);
 
                             // Ajustar dimensiones para renderizado perfecto
                             int width, height;
@@ -258,8 +257,8 @@ namespace LabelDesigner
                                 Logger.Debug("BARCODE_RENDER_EXTREME", $"Aplicando ajustes extremos de renderizado para: '{element.Content}'");
 
                                 // Reducir ligeramente para garantizar que quepa completamente en el contenedor
-                                width = (int)(innerRectangle.Width * 0.98f);
-                                height = (int)(innerRectangle.Height * 0.98f);
+                                width = (int)(innerRectangle.Width * Constants.Barcode.EXTREME_CASE_RENDER_WIDTH);
+                                height = (int)(innerRectangle.Height * Constants.Barcode.EXTREME_CASE_RENDER_HEIGHT);
                             }
                             else if (hasMultipleHyphens && System.Text.RegularExpressions.Regex.IsMatch(element.Content, @"\d+(?:-\d+)+"))
                             {
@@ -268,8 +267,8 @@ namespace LabelDesigner
                                 Logger.Debug("BARCODE_MULTI_HYPHEN", $"Optimizando código multi-guión para escáneres D1/D2: '{element.Content}'");
 
                                 // Tamaño muy cercano al contenedor para escáneres de alta sensibilidad
-                                width = (int)(innerRectangle.Width * 0.95f);
-                                height = (int)(innerRectangle.Height * 0.95f);
+                                width = (int)(innerRectangle.Width * Constants.Barcode.COMPLEX_CASE_RENDER_WIDTH);
+                                height = (int)(innerRectangle.Height * Constants.Barcode.COMPLEX_CASE_RENDER_HEIGHT);
                             }
                             else
                             {

@@ -439,7 +439,7 @@ namespace LabelDesigner
             {
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
-                    httpClient.Timeout = TimeSpan.FromSeconds(30);
+                    httpClient.Timeout = TimeSpan.FromSeconds(Constants.Http.TEMPLATE_DOWNLOAD_TIMEOUT_SECONDS);
                     Logger.Debug("TEMPLATE_DOWNLOAD_URL", $"Descargando desde: {templateUrl}");
                     
                     // Blocking on .Result keeps this method synchronous; a network failure comes
@@ -467,7 +467,7 @@ namespace LabelDesigner
                     {
                         using (var httpClient = new System.Net.Http.HttpClient())
                         {
-                            httpClient.Timeout = TimeSpan.FromSeconds(30);
+                            httpClient.Timeout = TimeSpan.FromSeconds(Constants.Http.TEMPLATE_DOWNLOAD_TIMEOUT_SECONDS);
                             Logger.Debug("FALLBACK_DOWNLOAD_URL", $"Descargando fallback desde: {fallbackUrl}");
                             
                             var response = httpClient.GetAsync(fallbackUrl).Result;

@@ -30,7 +30,7 @@ namespace LabelDesigner
         /// Overwritten by the command-line parser before use; this value only matters for code that
         /// reads it before Main parses.
         /// </summary>
-        private static int TemplateNumber = 4;
+        private static int TemplateNumber = Constants.Templates.DEFAULT_TEMPLATE_NUMBER;
 
         // Márgenes generales
         private static int MarginTop = 0; 

@@ -60,7 +60,7 @@ namespace LabelDesigner
                     {
                         // dpi is used only for logging and for the 200 DPI threshold below, so
                         // this fallback only decides whether the high-resolution minimum applies.
-                        dpi = 96; // Valor por defecto si no se detecta
+                        dpi = Constants.Printing.DEFAULT_DPI_FALLBACK; // Valor por defecto si no se detecta
                     }
 
                     // Registrar información de detección
@@ -87,7 +87,7 @@ namespace LabelDesigner
 
                     // Si la impresora es de alta resolución (más de 200 DPI),
                     // hay más control sobre el posicionamiento, así que podemos usar márgenes más precisos
-                    if (dpi >= 200)
+                    if (dpi >= Constants.Printing.HIGH_RESOLUTION_DPI_THRESHOLD)
                     {
                         // Para impresoras de alta resolución, podemos obtener márgenes más precisos
                         // pero seguimos usando valores conservadores
