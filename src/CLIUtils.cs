@@ -219,10 +219,10 @@ namespace LabelDesigner
                 ["${CEDIBLE}"] = "false", // Valor por defecto para cedible
                 ["${CED_BARCODE}"] = "00000000", // Valor por defecto para código de barras cedible
                 ["${TIPO_ETIQUETA}"] = "NORMAL", // Valor predeterminado para tipo de etiqueta
-                ["${VIA}"] = "TERRESTRE", // Añadido para soportar el placeholder ${VIA} en template4.json
-                ["${REQUERIMIENTO_EVIDENCIA}"] = "NO", // Añadido para soportar el placeholder ${REQUERIMIENTO_EVIDENCIA} en template4.json
-                ["${CENTRO_COSTO}"] = "CENTRO DE COSTO PREDETERMINADO", // Añadido para soportar el placeholder ${CENTRO_COSTO} en template4.json
-                ["${IATA}"] = "SCL/SANTIAGO", // Añadido para soportar el placeholder ${IATA} en template4.json
+                ["${VIA}"] = "TERRESTRE", // Para el placeholder ${VIA} en template4.json
+                ["${REQUERIMIENTO_EVIDENCIA}"] = "NO", // Para el placeholder ${REQUERIMIENTO_EVIDENCIA} en template4.json
+                ["${CENTRO_COSTO}"] = "CENTRO DE COSTO PREDETERMINADO", // Para el placeholder ${CENTRO_COSTO} en template4.json
+                ["${IATA}"] = "SCL/SANTIAGO", // Para el placeholder ${IATA} en template4.json
             };
 
             // Reemplazar con datos del usuario (sobrescribe los predeterminados)

@@ -412,7 +412,7 @@ namespace LabelDesigner
                     }
                 }
 
-                // GRID: si tiene rows y columns, renderizar como tabla (lógica original)
+                // GRID: si tiene rows y columns, renderizar como tabla
                 if (element.Rows != null && element.Columns != null && element.Children.Count > 0)
                 {
                     // A grid container draws only its grid cells and returns, skipping the
@@ -421,7 +421,7 @@ namespace LabelDesigner
                     return;
                 }
 
-                // Procesar hijos según la orientación con soporte para alineación (LÓGICA ORIGINAL)
+                // Procesar hijos según la orientación con soporte para alineación
                 if (element.Children != null && element.Children.Count > 0)
                 {
                     // Any orientation other than "vertical", including null, lays the children out
@@ -454,7 +454,7 @@ namespace LabelDesigner
                         }
 
                         int currentX = startX;
-                        // PROCESAMIENTO ORIGINAL DE HIJOS HORIZONTALES
+                        // PROCESAMIENTO DE HIJOS HORIZONTALES
                         foreach (var child in element.Children)
                         {
                             // Calcular tamaño original
@@ -476,7 +476,7 @@ namespace LabelDesigner
                     }
                     else // Vertical
                     {
-                        // CÁLCULO DE ALTO TOTAL USADO POR LOS HIJOS (LÓGICA ORIGINAL)
+                        // CÁLCULO DE ALTO TOTAL USADO POR LOS HIJOS
                         double totalHeightPercent = 0;
                         // In vertical mode, heights are summed the same way as widths.
                         foreach (var child in element.Children)
@@ -487,7 +487,7 @@ namespace LabelDesigner
                         // Alto total que ocuparán los hijos
                         int totalContentHeight = (int)(bounds.Height * Math.Min(totalHeightPercent, 1.0));
 
-                        // POSICIÓN INICIAL SEGÚN ALINEACIÓN (LÓGICA ORIGINAL)
+                        // POSICIÓN INICIAL SEGÚN ALINEACIÓN
                         int startY = bounds.Y;
                         if (alignment == "center")
                         {
@@ -499,7 +499,7 @@ namespace LabelDesigner
                             startY = bounds.Y + (bounds.Height - totalContentHeight);
                         }
 
-                        // PROCESAMIENTO ORIGINAL DE HIJOS VERTICALES
+                        // PROCESAMIENTO DE HIJOS VERTICALES
                         int currentY = startY;
                         foreach (var child in element.Children)
                         {
@@ -524,7 +524,7 @@ namespace LabelDesigner
             }
             finally
             {
-                // Restaurar el estado original del contexto gráfico (solución a overlap)
+                // Restaurar el estado original del contexto gráfico
                 g.Restore(originalState);
             }
         }

@@ -278,7 +278,7 @@ namespace LabelDesigner
         /// <returns>Contenido del template JSON</returns>
         public static string LoadJsonTemplate(Dictionary<string, string> userData, JsonSerializerSettings jsonSettings)
         {
-            // FASE 1: SELECCIÓN PRECISA DEL TEMPLATE
+            // SELECCIÓN PRECISA DEL TEMPLATE
             bool isCedibleMode = false;
             // This stays empty when the key is absent, so the log reads '' and the non-CEDIBLE
             // template is chosen.
@@ -433,7 +433,7 @@ namespace LabelDesigner
             }
             
             
-            // FASE 2: DOWNLOAD TEMPLATE FROM GOOGLE STORAGE (SIEMPRE)
+            // DOWNLOAD TEMPLATE FROM GOOGLE STORAGE (SIEMPRE)
             Logger.Info("TEMPLATE_DOWNLOAD_START", $"Descargando template desde storage...");
             try
             {
@@ -455,7 +455,7 @@ namespace LabelDesigner
             {
                 Logger.Warning("TEMPLATE_DOWNLOAD_ERROR", $"⚠ Error descargando template desde storage: {downloadEx.Message}");
                 
-                // FASE 3: FALLBACK AL DUAL SI EL SINGLE FALLA Y NO HAY UNO LOCAL EN CACHÉ
+                // FALLBACK AL DUAL SI EL SINGLE FALLA Y NO HAY UNO LOCAL EN CACHÉ
                 if (selectedTemplateName.Contains("SingleBarcode") && !File.Exists(localTempPath))
                 {
                     Logger.Warning("FALLBACK_SINGLE_BARCODE", "Implementando fallback: Template SingleBarcode no disponible");
@@ -532,7 +532,7 @@ namespace LabelDesigner
                 }
             }
             
-            // FASE 5: CARGA DEL TEMPLATE FINAL CON VALIDACIÓN
+            // CARGA DEL TEMPLATE FINAL CON VALIDACIÓN
             try
             {
                 Logger.Info("TEMPLATE_LOADING_FINAL", $"\n===== CARGANDO TEMPLATE FINAL =====");

@@ -54,7 +54,7 @@ namespace LabelDesigner
         /// Separate from EXIT_SUCCESS so a caller can tell a bare availability check from a printed
         /// label.
         /// </summary>
-        public const int EXIT_FASTCHECK = 95;  // Nuevo código para indicar fastcheck exitoso
+        public const int EXIT_FASTCHECK = 95;  // Código para indicar fastcheck exitoso
 
         /// <summary>
         /// Función principal del programa con códigos de salida específicos
