@@ -96,8 +96,7 @@ namespace LabelDesigner
             public const int LONG_BARCODE_MARGIN = 4;
 
             /// <summary>
-            /// These match the 0.98 and 0.95 factors that DrawElement applies to the barcode target
-            /// size.
+            /// The 0.98 and 0.95 factors that DrawElement applies to the barcode target size.
             /// </summary>
             public const float EXTREME_CASE_RENDER_WIDTH = 0.98f;
             public const float EXTREME_CASE_RENDER_HEIGHT = 0.98f;
@@ -109,7 +108,7 @@ namespace LabelDesigner
         public static class Rendering
         {
             /// <summary>
-            /// Same value as the 15-pixel caption padding used in DrawElement's image tracking.
+            /// The 15-pixel caption padding used in DrawElement's image tracking.
             /// </summary>
             public const int BARCODE_PADDING = 15;
             public const int CONTENT_MARGIN = 4;
